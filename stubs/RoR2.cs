@@ -393,7 +393,7 @@ namespace RoR2.Skills
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill }
 
     public struct SerializableEntityStateType
     {

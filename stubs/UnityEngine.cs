@@ -468,7 +468,7 @@ namespace UnityEngine
         public Color GetColor(string name) { return colors.TryGetValue(name, out var c) ? c : default(Color); }
     }
 
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
 
     public class ParticleSystem : Component
     {
