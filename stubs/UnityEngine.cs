@@ -558,10 +558,9 @@ namespace UnityEngine
         // the pose the model had when it first ran.
         internal void WritePose()
         {
-            var bones = gameObject.GetComponentsInChildren<Transform>(true);
-            if (restPose == null) restPose = bones.ToDictionary(b => b, b => b.localRotation);
-            foreach (var bone in bones)
-                if (restPose.TryGetValue(bone, out var rest)) bone.localRotation = rest;
+            if (restPose == null)
+                restPose = gameObject.GetComponentsInChildren<Transform>(true).ToDictionary(b => b, b => b.localRotation);
+            foreach (var bone in restPose) bone.Key.localRotation = bone.Value;
         }
     }
 
