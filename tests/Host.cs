@@ -62,6 +62,14 @@ namespace AcridSlam.Tests
             Assert.True(Engine.RunUntil(() => { eachFrame?.Invoke(); return Weapon(body).state is Idle; }));
         }
 
+        // Two swipes run to their end, then the press that starts the slam.
+        protected static void StartSlam(CharacterBody acrid)
+        {
+            PressAndFinish(acrid);
+            PressAndFinish(acrid);
+            Press(acrid);
+        }
+
         // Two swipes, then the slam, each run to its end.
         protected static void Slam(CharacterBody acrid, Action eachFrame = null)
         {

@@ -65,9 +65,7 @@ namespace AcridSlam.Tests
             float duration = 0.9f, start = 0f;
             float? shown = null, stopped = null, gone = null;
             TrailRenderer[] trails = null;
-            PressAndFinish(acrid);
-            PressAndFinish(acrid);
-            Press(acrid);
+            StartSlam(acrid);
             start = Time.time;
             var pose = acrid.GetComponent<ModelLocator>().modelTransform.GetComponent<AcridSlamPose>();
 

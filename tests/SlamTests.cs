@@ -40,10 +40,7 @@ namespace AcridSlam.Tests
             var animator = acrid.GetComponent<ModelLocator>().modelTransform.GetComponent<Animator>();
             int impact = animator.GetLayerIndex("Impact");
             float duration = 0.9f / 1.5f;
-            PressAndFinish(acrid);
-            PressAndFinish(acrid);
-
-            Press(acrid);
+            StartSlam(acrid);
             float start = Time.time;
             Assert.IsType<AcridSlamState>(weapon.state);
             foreach (var layer in new[] { "Gesture, Override", "Gesture, AdditiveHigh", "Gesture, Additive" })
@@ -73,9 +70,7 @@ namespace AcridSlam.Tests
             var acrid = SpawnAcrid();
             var enemy = Spawn(new Vector3(0f, 0f, 6f));
             var weapon = Weapon(acrid);
-            PressAndFinish(acrid);
-            PressAndFinish(acrid);
-            Press(acrid);
+            StartSlam(acrid);
             Engine.RunFor(0.2f);
             var pose = acrid.GetComponent<ModelLocator>().modelTransform.GetComponent<AcridSlamPose>();
             Assert.True(pose.active);
