@@ -246,6 +246,7 @@ namespace AcridSlam
                 if (tr) tr.emitting = false;  // stop emitting; let the existing arc fade out
                 // The object outlives the trail's fade by a margin: 0.18 + 0.2 = 0.38 s.
                 UnityEngine.Object.Destroy(go, trailLifetime + 0.2f);
+                if (tr) UnityEngine.Object.Destroy(tr.sharedMaterial, trailLifetime + 0.2f);  // the tinted copy goes with it
             }
             trailObjects.Clear();
         }

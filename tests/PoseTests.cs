@@ -90,6 +90,8 @@ namespace AcridSlam.Tests
             Assert.Equal(AcridSlamState.trailColor, material.GetColor("_TintColor"));
             Assert.Equal(0.45f, trails[0].widthCurve.keys[0].value);
             Assert.Equal(0f, trails[0].widthCurve.keys[1].value);
+            // The tinted copy goes with the trails, not one left behind per cast.
+            Assert.False(material);
         }
     }
 }
