@@ -425,7 +425,6 @@ namespace AcridSlam
             b.damageType = GetOppositeDebuff();
             b.modifyOutgoingBlastInfoCallback = delegate (ref BlastAttack.BlastAttackDamageInfo info, BlastAttack.HitPoint hit)
             {
-                // champions and bosses take the hit in place; the motion goes to the lesser things
                 var hc = info.hitHealthComponent;
                 var body = hc ? hc.body : null;
                 if (!body) return;
