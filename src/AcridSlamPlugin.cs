@@ -350,7 +350,6 @@ namespace AcridSlam
             Vector3 lNew = Vector3.Slerp(curLower, target, weight);
             Turn(a.lower, curLower, lNew);
 
-            float t = weight;
             if (a.finger && a.thumb)
             {
                 Vector3 curHand = (a.finger.position - a.hand.position).normalized;
@@ -375,10 +374,10 @@ namespace AcridSlam
 
                     Quaternion tCur = Quaternion.LookRotation(curHand, curThumb);
                     Quaternion tTgt = Quaternion.LookRotation(handUp, handRef);
-                    // Slerping from identity by t applies only that fraction of the correcting
-                    // rotation. At t = 0 the animated hand is untouched, and at t = 1 its
+                    // Slerping from identity by weight applies only that fraction of the correcting
+                    // rotation. At weight 0 the animated hand is untouched, and at weight 1 its
                     // finger/thumb frame lands exactly on the target frame.
-                    a.hand.rotation = Quaternion.Slerp(Quaternion.identity, tTgt * Quaternion.Inverse(tCur), t) * a.hand.rotation;
+                    a.hand.rotation = Quaternion.Slerp(Quaternion.identity, tTgt * Quaternion.Inverse(tCur), weight) * a.hand.rotation;
 
                     // Curl the finger bones into a fist. Hammer axis: cross the hand
                     // direction with the direction across the knuckles.
@@ -420,7 +419,7 @@ namespace AcridSlam
                             // amt is indexed by the same position as curl, so its 11 entries must
                             // stay in step with the names list in MakeArm. For example, weight 0.5
                             // with fistAmount 1 curls a middle knuckle by 45 degrees.
-                            a.curl[b].rotation = Quaternion.AngleAxis(amt[b] * fistAmount * t, hammer) * a.curl[b].rotation;
+                            a.curl[b].rotation = Quaternion.AngleAxis(amt[b] * fistAmount * weight, hammer) * a.curl[b].rotation;
                         }
                     }
                 }

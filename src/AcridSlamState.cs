@@ -357,8 +357,7 @@ namespace AcridSlam
             // The flag is set before loading, so the bank is requested only once per process,
             // whatever the result.
             bankLoaded = true;
-            uint bankId;
-            AkSoundEngine.LoadBank(slamSoundBank, out bankId);
+            AkSoundEngine.LoadBank(slamSoundBank, out _);
         }
 
         // Spawns the crater effect at the body's feet: through the EffectManager when the
