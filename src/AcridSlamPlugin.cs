@@ -96,7 +96,7 @@ namespace AcridSlam
 
             var body = Addressables.LoadAssetAsync<GameObject>(BodyKey).WaitForCompletion();
             // Without the body prefab there is no skill family to extend, so setup stops here.
-            if (!body) throw new Exception("Could not load RoR2/Base/Croco/CrocoBody.prefab");
+            if (!body) throw new Exception("Could not load " + BodyKey);
             var locator = body.GetComponent<SkillLocator>();
 
             var family = locator.primary.skillFamily;
