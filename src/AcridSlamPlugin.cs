@@ -106,7 +106,7 @@ namespace AcridSlam
 
             // The default primary is cloned, so its step count and timings carry over while the
             // original definition is left unchanged.
-            var skillDef = UnityEngine.Object.Instantiate(sourceDef);
+            var skillDef = Object.Instantiate(sourceDef);
             skillDef.name = "AcridSlamPrimary";
             skillDef.skillName = "AcridSlamPrimary";
             skillDef.skillNameToken = "ACRIDSLAM_PRIMARY_NAME";

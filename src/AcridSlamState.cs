@@ -36,7 +36,7 @@ namespace AcridSlam
         public static float groundCrackScale = 0.4f;
 
         // The slam applies whichever of poison/blight the passive is not currently using.
-        private RoR2.DamageTypeCombo GetOppositeDebuff()
+        private DamageTypeCombo GetOppositeDebuff()
         {
             DamageType next = DamageType.PoisonOnHit;
             try
@@ -44,7 +44,7 @@ namespace AcridSlam
                 CrocoDamageTypeController c = characterBody ? characterBody.GetComponent<CrocoDamageTypeController>() : null;
                 if (c)
                 {
-                    RoR2.DamageTypeCombo cur = c.GetDamageType();
+                    DamageTypeCombo cur = c.GetDamageType();
                     // If the passive currently uses poison, the slam applies blight, and the
                     // reverse. If it reports neither type, the slam falls back to poison.
                     if ((cur.damageType & DamageType.PoisonOnHit) != 0) next = DamageType.BlightOnHit;
@@ -57,7 +57,7 @@ namespace AcridSlam
             }
 
             // The damage is tagged as Primary source with no extra damage type flags.
-            return new RoR2.DamageTypeCombo(next, 0, DamageSource.Primary);
+            return new DamageTypeCombo(next, 0, DamageSource.Primary);
         }
 
         // Trail objects spawned for the current slam.
@@ -69,7 +69,7 @@ namespace AcridSlam
         private bool trailsSpawned;
         private Animator animator;
         private AcridSlamPose pose;
-        private RoR2.EntityStateMachine bodyMachine;
+        private EntityStateMachine bodyMachine;
 
         // A leap taking over the Body state machine cancels the slam.
         private bool IsLeaping()
